@@ -1,0 +1,12 @@
+namespace CyvaRo.DataAccess
+{
+    public interface IDatabaseHelper
+    {
+        string GetNewsURL();
+        bool GetShowWhenStartupValue();
+        bool SaveShowWhenStartupValue(bool show);
+        void SavePatchSecret();
+        bool IsFirstInstall();
+        string GetHelpCentreURL();
+    }
+}
