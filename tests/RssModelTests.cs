@@ -28,13 +28,17 @@ namespace CyvaRo.Tests
         }
 
         [Fact]
-        public void FeedLoadsIntoItems()
+        public void FeedLoadsIntoItemsAndAFailedLoadKeepsThem()
         {
-            var items = Load("read.log").RssItems;
+            var model = Load("read.log");
+            var items = model.RssItems;
             Assert.Equal(new[] { "First", "Second" }, items.Select(i => i.Title));
             Assert.Equal(new[] { "http://a/1", "http://a/2" }, items.Select(i => i.Link));
             Assert.Equal(new[] { "One", "Two" }, items.Select(i => i.Description));
             Assert.Equal(new DateTime(2026, 12, 8, 11, 30, 0, DateTimeKind.Utc), items[1].PubDate.ToUniversalTime());
+
+            model.RssUrl = Path.Combine(dir, "missing.xml");
+            Assert.Equal(2, items.Count);
         }
 
         [Fact]
@@ -62,14 +66,6 @@ namespace CyvaRo.Tests
             Assert.Equal(new[] { false, false }, model.RssItems.Select(i => i.Read));
             model.CSV_FILENAME = Path.Combine(dir, "read.log");
             Assert.Equal(new[] { true, false }, model.RssItems.Select(i => i.Read));
-        }
-
-        [Fact]
-        public void FailedFeedKeepsTheItems()
-        {
-            var model = Load("read.log");
-            model.RssUrl = Path.Combine(dir, "missing.xml");
-            Assert.Equal(2, model.RssItems.Count);
         }
     }
 }

@@ -8,18 +8,19 @@ using Xunit;
 
 namespace CyvaRo.Tests
 {
-    // Each test serves a new database from the stand-in server, named by the host's config file.
-    public class DatabaseHelperTests
+    // DatabaseHelper's jobs and the start: each test serves a new database from the stand-in server,
+    // named by the host's config file.
+    public class HostTests
     {
         private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
         private readonly string database;
 
-        static DatabaseHelperTests()
+        static HostTests()
         {
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName);
         }
 
-        public DatabaseHelperTests()
+        public HostTests()
         {
             database = Path.Combine(dir, "host.db");
             string server = "Data Source=127.0.0.1," + SqlServer.Start(0, database);
@@ -83,6 +84,20 @@ namespace CyvaRo.Tests
             string cipher = Convert.ToBase64String(aes.CreateEncryptor(SHA256.Create().ComputeHash(secret), MD5.Create().ComputeHash(secret)).TransformFinalBlock(url, 0, url.Length));
             Sql("INSERT INTO tbl_CfgOption VALUES ('ZalroRex_MenuItem_HelpCentre_Secret', '" + cipher + "', 'System.String', 'Global')");
             Assert.Equal("https://help.example/centre", new DatabaseHelper().GetHelpCentreURL());
+        }
+
+        [Fact]
+        public void StartShowsReadItemsAndTheShowValue()
+        {
+            Sql("INSERT INTO tbl_CfgOption VALUES ('NewsWPF_ShowWhenStartup', 'True', 'System.Boolean', 'Global')");
+            Sql("INSERT INTO tbl_CfgOption VALUES ('NewsWPF_NewsURL', '" + RssModelTests.WriteFeed(dir) + "', 'System.String', 'Global')");
+            var output = new StringWriter();
+            Console.SetOut(output);
+            Program.Main(new[] { "read", "http://a/2" });
+            Assert.Matches(@"(?m)^unread .* First http://a/1\r?$", output.ToString());
+            Assert.Matches(@"(?m)^read .* Second http://a/2\r?$", output.ToString());
+            Program.Main(new[] { "show", "false" });
+            Assert.Contains("Show when startup: False", output.ToString());
         }
     }
 }
