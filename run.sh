@@ -4,8 +4,8 @@
 # the server. The database (stubs/SqlServer/bin/host.db) and the read log keep their state.
 set -e
 cd "$(dirname "$0")"
-dotnet build src -nologo -v q -clp:NoSummary
-dotnet build stubs/SqlServer -nologo -v q -clp:NoSummary
+dotnet build src -nologo -v q
+dotnet build stubs/SqlServer -nologo -v q
 export MONO_IOMAP=all
 mono stubs/SqlServer/bin/Debug/net48/SqlServer.exe 14333 stubs/SqlServer/bin/host.db stubs/host-rows.sql &
 server=$!
