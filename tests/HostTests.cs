@@ -23,7 +23,8 @@ namespace CyvaRo.Tests
         public HostTests()
         {
             database = Path.Combine(dir, "host.db");
-            string server = "Data Source=127.0.0.1," + SqlServer.Start(0, database);
+            // A pool of one connection: a query that leaves its connection open makes the next one time out.
+            string server = "Data Source=127.0.0.1," + SqlServer.Start(0, database) + ";Max Pool Size=1;Connect Timeout=2";
             File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ClearDent.exe.config"),
                 "<configuration><appSettings><add key='ZalroRex.SQLConnection' value='" + server +
                 "'/><add key='ZalroRex_Cfg.SQLConnection' value='" + server + "'/></appSettings></configuration>");

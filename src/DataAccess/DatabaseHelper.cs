@@ -45,6 +45,7 @@ namespace CyvaRo.DataAccess
             SqlConnection conn = _getSQLConnection(cfgDB);
             if (conn.State != System.Data.ConnectionState.Open) conn.Open();
             SqlCommand sc = new SqlCommand(sql, conn);
+            sc.Disposed += (sender, e) => conn.Close();
             return sc;
         }
 
