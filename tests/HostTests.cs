@@ -8,7 +8,7 @@ using Xunit;
 
 namespace CyvaRo.Tests
 {
-    // DatabaseHelper's jobs and the start: each test serves a new database from the stand-in server,
+    // DatabaseHelper's options and the start: each test serves a new database from the stand-in server,
     // named by the host's config file.
     public class HostTests
     {
